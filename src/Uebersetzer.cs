@@ -122,9 +122,9 @@ internal static class Uebersetzer
         if ((flags & 0x40) != 0) mausTasten |= ZeigerTasten.X2;
         // Only Alt and Windows are taken from the passed state; Control and Shift come from
         // MK_CONTROL and MK_SHIFT in wParam, so they match the moment the message was posted.
-        var mod = alt & (ModifierKeys.Alt | ModifierKeys.Windows);
-        if ((flags & 0x04) != 0) mod |= ModifierKeys.Control;
-        if ((flags & 0x08) != 0) mod |= ModifierKeys.Shift;
+        var mod = alt & (ModifierKeys.Alternativ | ModifierKeys.Logo);
+        if ((flags & 0x04) != 0) mod |= ModifierKeys.Umschalt;
+        if ((flags & 0x08) != 0) mod |= ModifierKeys.Strg;
         // Die gemeldete Koordinate gehört zu Client-Pixel; die logische Seite liegt im Ereignis als Einheitenraum.
         var position = InEinheiten(LageAusLParam(lParam), skalierung);
         // With no button held the pressure is 0, otherwise a fixed 0.5, since mouse messages
@@ -468,7 +468,7 @@ internal static class Uebersetzer
         var p = InEinheiten(clientPixel, skalierung);
         // The drop is followed by a leave at the same point, so consumers end drag state right
         // after the drop.
-        return (EingabeEreignis.Ablage(EingabeArt.AblageEreignis, p, data, DragDropEffects.Kopie, mod, zeit),
-                EingabeEreignis.Ablage(EingabeArt.AblageVerlassen, p, data, DragDropEffects.Kopie, mod, zeit));
+        return (EingabeEreignis.Ablage(EingabeArt.Ablegen, p, data, DragDropEffects.Copy, mod, zeit),
+                EingabeEreignis.Ablage(EingabeArt.AblageVerlassen, p, data, DragDropEffects.Copy, mod, zeit));
     }
 }

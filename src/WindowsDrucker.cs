@@ -55,7 +55,7 @@ internal static class WindowsDrucker
                 // Gerastert wird pro Seite, so bleibt der Speicher konstant, egal wie lang das
                 // Dokument ist.
                 PixelFlaeche bild = Seitenraster.Rastere(auftrag, seite, dpi);
-                if (!gdi.Zeichne(dc, bild, ziel.X, ziel.Y, ziel.Breite, ziel.Hoehe))
+                if (!gdi.Zeichne(dc, bild, ziel.OffsetX, ziel.OffsetY, ziel.Breite, ziel.Hoehe))
                     throw new InvalidOperationException($"Seite {seite + 1} liess sich nicht an den Drucker geben.");
 
                 if (gdi.EndPage(dc) <= 0)

@@ -7,6 +7,7 @@ using Wellavik.UI.Controls;
 using Wellavik.UI.Eingabe;
 using Wellavik.UI.Dienste;
 using Wellavik.UI.Hosts.Barriere;
+using Wellavik.UI.Hosts.Drucken;
 using Wellavik.UI.Hosts.Windows.Barriere;
 using Wellavik.UI.Hosts.Windows.Ziehen;
 using Wellavik.UI.Media;
@@ -514,6 +515,26 @@ public sealed partial class WindowsFenster : IHostWindow, IDisposable, IZwischen
         }
     }
 
+    /// <summary>Registriert die Fensterklasse mit der Fensterprozedur; läuft unter der Klassensperre.</summary>
+    private static unsafe void RegistriereKlasse()
+    {
+        fixed (char* name = Klassenname)
+        {
+            var klasse = new Win32.WNDCLASSEXW
+            {
+                Groesse = (uint)sizeof(Win32.WNDCLASSEXW),
+                Stil = Win32.CS_HREDRAW | Win32.CS_VREDRAW,
+                Prozedur = &Fensterprozedur,
+                Instanz = Win32.GetModuleHandleW(null),
+                Zeiger = Win32.LoadCursorW(0, Win32.IDC_ARROW),
+                Klassenname = name,
+            };
+            if (Win32.RegisterClassExW(in klasse) == 0)
+                throw new Win32Exception(Marshal.GetLastPInvokeError());
+        }
+        _klasseRegistriert = true;
+    }
+
     private void ZaehleAb()
     {
         lock (KlassenSperre)
@@ -874,7 +895,7 @@ public sealed partial class WindowsFenster : IHostWindow, IDisposable, IZwischen
             case WmCaptureChanged:
                 // Ein anderes Fenster hat die Maus gefangen; die Geste endet an der
                 // zuletzt gemerkten Lage.
-                if (_fangMaus) { _fangMaus = false; Eingabe?.Invoke(EingabeEreignis.Zeiger(EingabeArt.Abbruch, 1, ZeigerArt.Maus, _letzteMaus, ZeigerTasten.Keine, ZeigerTasten.Keine, Modifikatoren(), zeit, 0)); }
+                if (_fangMaus) { _fangMaus = false; Eingabe?.Invoke(EingabeEreignis.Zeiger(EingabeArt.AbbruchGeste, 1, ZeigerArt.Maus, _letzteMaus, ZeigerTasten.Keine, ZeigerTasten.Keine, Modifikatoren(), zeit, 0)); }
                 return false;
             default:
                 return false;
@@ -1006,7 +1027,7 @@ public sealed partial class WindowsFenster : IHostWindow, IDisposable, IZwischen
         _letzteMaus = mausereignis.Position;
         // Beim Drücken die Maus fangen, damit die Geste auch außerhalb des Fensters
         // ankommt; erst wenn keine Taste mehr gedrückt ist, wieder freigeben.
-        if (mausereignis.Art == EingabeArt.Druck) { _fangMaus = true; Win32.SetCapture(_hwnd); }
+        if (mausereignis.Art == EingabeArt.Druecken) { _fangMaus = true; Win32.SetCapture(_hwnd); }
         else if (mausereignis.Art == EingabeArt.Loslassen && mausereignis.Tasten == ZeigerTasten.Keine
             && _fangMaus) { _fangMaus = false; Win32.ReleaseCapture(); }
         Eingabe?.Invoke(mausereignis);

@@ -146,7 +146,7 @@ internal static class Systemdarstellung {
         global::Wellavik.UI.Themes.Systemfarben? systemfarben = kontrast
             ? Kontrastfarben(Win32.GetSysColor)
             : null;
-        bool animationen = Win32.SystemParametersInfoBool(Win32.SpiGetClientAreaAnimation, 0, out bool aus, 0) && !aus;
+        bool animationen = Win32.SystemParametersInfoBool(Win32.SpiGetClientAreaAnimation, 0, out bool an, 0) && an;
         // In high contrast the dark flag comes from the contrast palette, not from the app theme
         // setting.
         return new SystemDarstellung(akzent, systemfarben?.IstDunkel ?? dunkel, kontrast, schrift, systemfarben, animationen);

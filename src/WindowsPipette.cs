@@ -146,6 +146,19 @@ internal sealed partial class WindowsPipette {
         [LibraryImport("user32.dll", SetLastError = true)]
         private static partial nint SetWindowsHookExW(int art, nint prozedur, nint modul, uint thread);
 
+        public unsafe bool Haken(Func<uint, int, int, bool> maus) {
+            // An installed hook only gets the new callback.
+            if (_haken == 0) {
+                _haken = SetWindowsHookExW(WhMouseLl, (nint)(delegate* unmanaged<int, nuint, nint, nint>)&Hakenprozedur,
+                    Win32.GetModuleHandleW(null), 0);
+                if (_haken == 0) {
+                    return false;
+                }
+            }
+            _beiMaus = maus;
+            return true;
+        }
+
         public void Loese() {
             if (_haken == 0) {
                 return;

@@ -5,6 +5,7 @@ using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using System.Text;
 using Wellavik.UI;
+using Wellavik.UI.Controls;
 using Wellavik.UI.Dienste;
 using Wellavik.UI.Media;
 
@@ -40,6 +41,8 @@ internal sealed partial class WindowsTaskleiste : ITaskleistendienst, IDisposabl
    /// avoid being read as system commands.
    /// </summary>
    internal const long MaxBefehl = 0xF000;
+   /// <summary>DeleteMenu: the position is an index, not a command ID.</summary>
+   internal const uint MF_BYPOSITION = 0x00000400;
 
    /// <summary>
    /// The value is 0 if registration failed; Behandle checks for that before comparing, so a 0
@@ -304,6 +307,25 @@ internal sealed partial class WindowsTaskleiste : ITaskleistendienst, IDisposabl
       if (kuerzel.Length > 0)
          ziel.Append('\t').Append(kuerzel);
       return ziel.ToString();
+   }
+
+   /// <summary>Registriert die Fensterklasse des Nachrichtenfensters einmal im Prozess.</summary>
+   private static unsafe void RegistriereKlasse()
+   {
+      if (_klasse)
+         return;
+      fixed (char* name = Klassenname)
+      {
+         var klasse = new Win32.WNDCLASSEXW
+         {
+            Groesse = (uint)sizeof(Win32.WNDCLASSEXW),
+            Prozedur = &Fensterprozedur,
+            Instanz = Win32.GetModuleHandleW(null),
+            Klassenname = name,
+         };
+         // On failure CreateWindowExW fails too and KannSymbole reports false.
+         _klasse = Win32.RegisterClassExW(in klasse) != 0;
+      }
    }
 
    [UnmanagedCallersOnly]

@@ -118,4 +118,7 @@ internal sealed partial class WindowsDateiauswahl : IDateiauswahl
             DialogNativ.PostMessageW(fenster, 16u, 0, 0); // WM_CLOSE
         return 1;
     }
+
+    /// <summary>Schickt den sichtbaren Fenstern des Dialogfadens WM_CLOSE.</summary>
+    private static unsafe void SchliesseFenster(uint fadenId) => DialogNativ.EnumThreadWindows(fadenId, &Schliesse, 0);
 }
