@@ -27,7 +27,9 @@ internal sealed class Comdialog : IDisposable
     /// <summary>Setzt Optionen, Titel, Filter, Standardendung, Dateiname und Startordner des Plans.</summary>
     public unsafe void Stelle(Dialogplan plan)
     {
-        _dialog.SetOptions(_dialog.GetOptions() | plan.Flags);
+        // The plan holds the whole option set, so the save dialog's default overwrite prompt stays
+        // off unless the plan asks for it.
+        _dialog.SetOptions(plan.Flags);
         if (plan.Titel.Length > 0)
             _dialog.SetTitle(plan.Titel);
 
