@@ -113,12 +113,20 @@ public sealed unsafe partial class AblageTests
         var daten = Dateien();
         IReadOnlyList<string> angeboten = [];
         var erlaubtBeiOle = 0u;
+        ushort erstesFormat = 0;
         var vorher = WindowsFenster.ZiehenDurchfuehren;
         WindowsFenster.ZiehenDurchfuehren = (nint obj, nint quelle, uint erlaubt, out uint wirkung) =>
         {
             erlaubtBeiOle = erlaubt;
             Oledaten.VergissEigene();   // so Lies reads the offered CF_HDROP
             angeboten = Oledaten.Lies(obj).GetFiles();
+            // A target that lists the formats (IDataObject::EnumFormatEtc, slot 8) finds CF_HDROP first.
+            nint liste;
+            Assert.Equal(0, ((delegate* unmanaged[Stdcall]<nint, uint, nint*, int>)(*(nint**)obj)[8])(obj, 1, &liste));
+            FORMATETC erstes;
+            ((delegate* unmanaged[Stdcall]<nint, uint, FORMATETC*, uint*, int>)(*(nint**)liste)[3])(liste, 1, &erstes, null);
+            Marshal.Release(liste);
+            erstesFormat = erstes.Format;
             wirkung = (uint)gewaehlt;
             return antwort;
         };
@@ -132,6 +140,7 @@ public sealed unsafe partial class AblageTests
                 Pumpe(() => aufgabe.IsCompleted);
                 Assert.Equal((erwartet, E.Copy | E.Move), (aufgabe.Result, (E)erlaubtBeiOle));
                 Assert.Equal(daten.GetFiles(), angeboten);
+                Assert.Equal(Oledaten.CfHdrop, erstesFormat);
                 // The release the drag swallowed is reported afterwards.
                 Assert.Equal((A.Loslassen, ZeigerTasten.Links), (ereignisse[0].Art, ereignisse[0].GeaenderteTaste));
             });

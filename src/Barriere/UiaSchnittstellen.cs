@@ -11,7 +11,6 @@ namespace Wellavik.UI.Hosts.Windows.Barriere;
 internal enum ProviderOptions
 {
     ServerSideProvider = 0x2,
-    UseComThreading = 0x20,
 }
 
 /// <summary>Die Richtungen von <c>IRawElementProviderFragment::Navigate</c>.</summary>

@@ -38,10 +38,6 @@ internal static class UiaUebersetzung
             30009 => Variante.Wahr((knoten.Zustand & BarriereZustand.Fokussierbar) != 0),
             // IsEnabled
             30010 => Variante.Wahr((knoten.Zustand & BarriereZustand.Aktiv) != 0),
-            // AutomationId
-            30011 => Variante.Text(knoten.Automationskennung),
-            // IsControlElement, IsContentElement
-            30016 or 30017 => Variante.Wahr(true),
             // IsPassword
             30019 => Variante.Wahr(knoten.Kennwort),
             // IsOffscreen
@@ -49,8 +45,6 @@ internal static class UiaUebersetzung
             // ValueValue; a password is never given out
             30045 when (knoten.Muster & BarriereMuster.WertSchnittstelle) != 0
                 => Variante.Text(knoten.Kennwort ? "" : knoten.Wert),
-            // LiveSetting; AutomationLiveSetting counts like UIA's LiveSetting
-            30135 => Variante.Ganz((int)knoten.Live),
             _ => Variante.Leer,
         };
     }
@@ -110,8 +104,8 @@ internal static class UiaUebersetzung
 
     private static bool Ausserhalb(Rect knoten, Rect wurzel)
     {
-        // An empty root rectangle means the window's extent is unknown (property-change events pass
-        // none), and then nothing is reported as off screen.
+        // An empty root rectangle means the window's extent is unknown (the host window supplies the
+        // root's bounds), and then nothing is reported as off screen.
         if (wurzel.Width <= 0 || wurzel.Height <= 0)
         {
             return false;

@@ -23,6 +23,9 @@ internal static partial class OleNativ
     [LibraryImport("ole32.dll")]
     internal static unsafe partial void ReleaseStgMedium(STGMEDIUM* medium);
 
+    [LibraryImport("shell32.dll")]
+    internal static unsafe partial int SHCreateStdEnumFmtEtc(uint anzahl, FORMATETC* formate, nint* aufzaehler);
+
     [LibraryImport("user32.dll", StringMarshalling = StringMarshalling.Utf16)]
     internal static partial uint RegisterClipboardFormatW(string name);
 }

@@ -40,10 +40,14 @@ internal static class Oledaten
         return daten;
     }
 
+    /// <summary>Ein Format im globalen Speicher, wie es das Datenobjekt anbietet und liest.</summary>
+    internal static FORMATETC Format(ushort format) =>
+        new() { Format = format, Aspekt = DvaspectInhalt, Index = -1, Traeger = TymedHglobal };
+
     /// <summary>Ruft IDataObject::GetData für ein Format im globalen Speicher.</summary>
     private static unsafe int HoleDaten(nint datenobjekt, ushort format, STGMEDIUM* medium)
     {
-        var anfrage = new FORMATETC { Format = format, Aspekt = DvaspectInhalt, Index = -1, Traeger = TymedHglobal };
+        var anfrage = Format(format);
         // GetData is slot 3 of the vtable, after QueryInterface, AddRef and Release.
         var getData = (delegate* unmanaged[Stdcall]<nint, FORMATETC*, STGMEDIUM*, int>)(*(nint**)datenobjekt)[3];
         return getData(datenobjekt, &anfrage, medium);

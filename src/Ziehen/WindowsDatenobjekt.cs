@@ -49,7 +49,13 @@ internal sealed unsafe partial class WindowsDatenobjekt(DataObject daten, long k
     public int EnumFormatEtc(uint richtung, nint* aufzaehler)
     {
         *aufzaehler = 0;
-        return ENotImpl;
+        // Drop targets that list the offered formats ask for DATADIR_GET (1); setting is not offered.
+        if (richtung != 1) return ENotImpl;
+        var formate = stackalloc FORMATETC[2];
+        var anzahl = 0;
+        if (daten.GetFiles().Count > 0) formate[anzahl++] = Oledaten.Format(Oledaten.CfHdrop);
+        formate[anzahl++] = Oledaten.Format(Oledaten.Kennungsformat);
+        return OleNativ.SHCreateStdEnumFmtEtc((uint)anzahl, formate, aufzaehler);
     }
 
     public int DAdvise(FORMATETC* format, uint art, nint senke, uint* verbindung) => OleEAdviseNotSupported;

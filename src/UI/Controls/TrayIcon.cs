@@ -43,9 +43,6 @@ public sealed class MenuItem
     /// <summary>Die Untereinträge.</summary>
     public List<MenuItem> Items { get; } = [];
 
-    /// <summary>Ob der Eintrag ein Trenner ist.</summary>
-    public bool IsSeparator { get; init; }
-
     /// <summary>Die Aktion, wenn der Eintrag gewählt wird.</summary>
     public Action? Command { get; set; }
 }

@@ -1,37 +1,23 @@
 namespace Wellavik.UI.Dienste;
 
 /// <summary>Eine gewählte Datei.</summary>
-public abstract class Datei
-{
-    /// <summary>Der Name der Datei.</summary>
-    public abstract string Name { get; }
-}
+public abstract class Datei;
 
 /// <summary>Eine Datei im Dateisystem.</summary>
 public sealed class Pfaddatei(string pfad) : Datei
 {
     /// <summary>Der vollständige Pfad.</summary>
     public string Pfad { get; } = pfad;
-
-    /// <inheritdoc />
-    public override string Name => Path.GetFileName(Pfad);
 }
 
 /// <summary>Ein gewählter Ordner.</summary>
-public abstract class Ordner
-{
-    /// <summary>Der Name des Ordners.</summary>
-    public abstract string Name { get; }
-}
+public abstract class Ordner;
 
 /// <summary>Ein Ordner im Dateisystem.</summary>
 public sealed class Pfadordner(string pfad) : Ordner
 {
     /// <summary>Der vollständige Pfad.</summary>
     public string Pfad { get; } = pfad;
-
-    /// <summary>Der letzte Teil des Pfads; bei einem Laufwerk der Pfad selbst.</summary>
-    public override string Name => Path.GetFileName(Path.TrimEndingDirectorySeparator(Pfad)) is { Length: > 0 } name ? name : Pfad;
 }
 
 /// <summary>Ein Dateityp für die Dateidialoge.</summary>
@@ -162,8 +148,7 @@ internal static class Optionspruefung
                 if (muster.Length == 0 || muster.Contains(';'))
                     throw new ArgumentException("Ein Muster darf weder leer sein noch ';' enthalten.", "Dateitypen");
             }
-            // The first extension becomes the save dialog's default extension.
-            foreach (var endung in typ.Endungen ?? [])
+            foreach (var endung in typ.Endungen)
                 Endung(endung, "Dateitypen");
         }
     }

@@ -38,7 +38,7 @@ public static class NativesMenue
     public static NativerMenueeintrag Trenner { get; } = new(0, "", "", false, false, true, [], null);
 
     /// <summary>Die Einträge zum Menü; die Kennungen zählen ab 1 der Tiefe nach durch alle Untermenüs.</summary>
-    public static IReadOnlyList<NativerMenueeintrag> Aus(IEnumerable<MenuItem>? menu)
+    public static IReadOnlyList<NativerMenueeintrag> Aus(IEnumerable<MenuItem> menu)
     {
         var naechste = 1;
         return Baue(menu, ref naechste);
@@ -56,13 +56,11 @@ public static class NativesMenue
         return null;
     }
 
-    private static List<NativerMenueeintrag> Baue(IEnumerable<MenuItem>? menu, ref int naechste)
+    private static List<NativerMenueeintrag> Baue(IEnumerable<MenuItem> menu, ref int naechste)
     {
         var eintraege = new List<NativerMenueeintrag>();
-        if (menu is null) return eintraege;
         foreach (var punkt in menu)
         {
-            if (punkt.IsSeparator) { eintraege.Add(Trenner); continue; }
             // The entry takes its id before its sub-entries, so ids count depth first.
             var id = naechste++;
             eintraege.Add(new NativerMenueeintrag(id, punkt.Header, punkt.InputGestureText, punkt.IsEnabled,

@@ -45,9 +45,6 @@ public sealed class Dispatcher : SynchronizationContext, IDisposable
         _signal.Set();
     }
 
-    /// <inheritdoc />
-    public override SynchronizationContext CreateCopy() => this;
-
     /// <summary>Führt aus, was jetzt wartet; was dabei eingereiht wird, läuft beim nächsten Aufruf.</summary>
     public void Abarbeiten()
     {

@@ -1,4 +1,3 @@
-using Wellavik.UI.Automation;
 using Wellavik.UI.Media;
 
 namespace Wellavik.UI.Hosts.Barriere;
@@ -21,9 +20,6 @@ public sealed class BarriereKnoten
     /// <summary>Der Name, den Hilfsmittel vorlesen.</summary>
     public string Name { get; init; } = "";
 
-    /// <summary>Eine über Programmläufe gleichbleibende Kennung für Testwerkzeuge.</summary>
-    public string Automationskennung { get; init; } = "";
-
     /// <summary>Was für ein Element der Knoten ist.</summary>
     public BarriereRolle Rolle { get; init; }
 
@@ -32,9 +28,6 @@ public sealed class BarriereKnoten
 
     /// <summary>Was sich mit dem Knoten tun lässt.</summary>
     public BarriereMuster Muster { get; init; }
-
-    /// <summary>Wie dringend Änderungen dieses Knotens angesagt werden.</summary>
-    public AutomationLiveSetting Live { get; init; }
 
     /// <summary>Der Wert als Text (<see cref="BarriereMuster.WertSchnittstelle"/>).</summary>
     public string Wert { get; init; } = "";

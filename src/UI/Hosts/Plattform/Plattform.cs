@@ -1,4 +1,3 @@
-using Wellavik.UI.Hosts;
 using Wellavik.UI.Media;
 using Wellavik.UI.Themes;
 
