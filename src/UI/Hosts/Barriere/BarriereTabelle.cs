@@ -6,10 +6,9 @@ namespace Wellavik.UI.Hosts.Barriere;
 /// </summary>
 public static class BarriereTabelle
 {
-    /// <summary>Hängt die Spaltenköpfe der Tabelle, nach Spalten geordnet, an <paramref name="ziel"/> an.</summary>
+    /// <summary>Füllt <paramref name="ziel"/> mit den Spaltenköpfen der Tabelle, nach Spalten geordnet.</summary>
     public static void Koepfe(BarriereStand stand, BarriereKnoten tabelle, List<BarriereKnoten> ziel)
     {
-        int anfang = ziel.Count;
         foreach (int id in stand.Kennungen)
         {
             if (stand.Knoten(id) is { } knoten && IstKopf(knoten, tabelle.Id))
@@ -18,7 +17,7 @@ public static class BarriereTabelle
             }
         }
 
-        ziel.Sort(anfang, ziel.Count - anfang, Comparer<BarriereKnoten>.Create((a, b) => a.Spalte.CompareTo(b.Spalte)));
+        ziel.Sort((a, b) => a.Spalte.CompareTo(b.Spalte));
     }
 
     /// <summary>Der Kopf der Spalte, in der die Zelle steht; null, wenn sie keinen hat.</summary>

@@ -14,12 +14,10 @@ public delegate void BarriereEreignisse(BarriereStand stand, ReadOnlySpan<Barrie
 public sealed class Barrierebaum(Func<int, BarriereAktion, double, double, string?, bool>? ausfuehren = null)
 {
     private BarriereStand? _stand;
+    private bool _aktiv;
 
     /// <summary>Der jetzige Stand; null, solange der Besitzer noch keinen gesetzt hat.</summary>
     public BarriereStand? Stand => Volatile.Read(ref _stand);
-
-    /// <summary>Ob ein Hilfsmittel den Baum schon angefragt hat.</summary>
-    public bool Aktiv { get; private set; }
 
     /// <summary>Der Baum wurde zum ersten Mal angefragt; der Besitzer setzt jetzt seinen ersten Stand.</summary>
     public event Action? Aktiviert;
@@ -30,12 +28,12 @@ public sealed class Barrierebaum(Func<int, BarriereAktion, double, double, strin
     /// <summary>Ein Hilfsmittel fragt den Baum an; beim ersten Mal wird <see cref="Aktiviert"/> ausgelöst.</summary>
     public void Aktiviere()
     {
-        if (Aktiv)
+        if (_aktiv)
         {
             return;
         }
 
-        Aktiv = true;
+        _aktiv = true;
         Aktiviert?.Invoke();
     }
 
