@@ -267,8 +267,9 @@ internal static class Uebersetzer
             e = default;
             return false;
         }
-        // Bit 30 of lParam is set when the key was already down, marking auto-repeat.
-        e = EingabeEreignis.Taste(nieder, Taste((uint)((nint)wParam & 0xFFFF), lParam), mod, ((nuint)(lParam >> 30) & 1) > 0, zeit);
+        // Bit 30 of lParam is set when the key was already down; on a key-down that marks
+        // auto-repeat, on a key-up it is always set, so only a key-down can be a repeat.
+        e = EingabeEreignis.Taste(nieder, Taste((uint)((nint)wParam & 0xFFFF), lParam), mod, nieder && ((nuint)(lParam >> 30) & 1) > 0, zeit);
         return true;
     }
 

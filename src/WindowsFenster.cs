@@ -895,7 +895,9 @@ public sealed partial class WindowsFenster : IHostWindow, IDisposable, IZwischen
             case WmCaptureChanged:
                 // Ein anderes Fenster hat die Maus gefangen; die Geste endet an der
                 // zuletzt gemerkten Lage.
-                if (_fangMaus) { _fangMaus = false; Eingabe?.Invoke(EingabeEreignis.Zeiger(EingabeArt.AbbruchGeste, 1, ZeigerArt.Maus, _letzteMaus, ZeigerTasten.Keine, ZeigerTasten.Keine, Modifikatoren(), zeit, 0)); }
+                // lParam is the new capture owner: a second button's SetCapture on this window
+                // names this window itself and ends nothing.
+                if (_fangMaus && lParam != _hwnd) { _fangMaus = false; Eingabe?.Invoke(EingabeEreignis.Zeiger(EingabeArt.AbbruchGeste, 1, ZeigerArt.Maus, _letzteMaus, ZeigerTasten.Keine, ZeigerTasten.Keine, Modifikatoren(), zeit, 0)); }
                 return false;
             default:
                 return false;

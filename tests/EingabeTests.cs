@@ -25,8 +25,14 @@ public sealed unsafe partial class EingabeTests
         Maus(4); Taste(0x11, 2);
         Pumpe(() => Von(A.Loslassen).Any());
         Assert.Equal(0, GetCapture());
+        // Left down, right down, left up, right up: the second press takes the capture again on
+        // this window, which ends nothing; the last release frees it.
+        Maus(2); Maus(8); Maus(4); Maus(0x10);
+        Pumpe(() => Von(A.Loslassen).Count() == 3);
+        Assert.Empty(Von(A.AbbruchGeste));
+        Assert.Equal(0, GetCapture());
         Maus(2);
-        Pumpe(() => Von(A.Druecken).Count() == 2);
+        Pumpe(() => Von(A.Druecken).Count() == 4);
         Win32.SetCapture(zweites.Hwnd);
         Assert.Equal(A.AbbruchGeste, _l[^1].Art);
         Maus(4); Win32.ReleaseCapture();
@@ -47,7 +53,7 @@ public sealed unsafe partial class EingabeTests
         Win32.PostMessageW(f.Hwnd, Win32.WM_CHAR, 0xDE00, 0);
         Pumpe(() => _l[^1].Zeichen.Value > 0xFFFF);
         Assert.Equal([(Key.A, false), (Key.A, true), (Key.Eingabe, false)], Von(A.TasteNieder).Select(e => (e.Tastenkennung, e.Wiederholung)));
-        Assert.Equal([Key.A, Key.Eingabe], Von(A.TasteHoch).Select(e => e.Tastenkennung));
+        Assert.Equal([(Key.A, false), (Key.Eingabe, false)], Von(A.TasteHoch).Select(e => (e.Tastenkennung, e.Wiederholung)));
         Assert.Equal("aa😀", string.Concat(Von(A.Text).Select(e => e.Zeichen)));
     });
 
