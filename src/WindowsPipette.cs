@@ -50,7 +50,10 @@ internal sealed partial class WindowsPipette {
         }
 
         if (abbruch.CanBeCanceled) {
-            CancellationTokenRegistration anmeldung = abbruch.Register(() => {
+            // The hook and its state belong to the thread that started the choice; a token
+            // cancelled on another thread posts the cancellation to that thread's context.
+            SynchronizationContext? faden = SynchronizationContext.Current;
+            void Abbruch() {
                 // Ignores a late cancellation after this choice already ended or a newer one
                 // started.
                 if (!ReferenceEquals(_offen, offen)) {
@@ -58,6 +61,13 @@ internal sealed partial class WindowsPipette {
                 }
                 Beende();
                 _ = offen.TrySetCanceled(abbruch);
+            }
+            CancellationTokenRegistration anmeldung = abbruch.Register(() => {
+                if (faden is null || faden == SynchronizationContext.Current) {
+                    Abbruch();
+                } else {
+                    faden.Post(_ => Abbruch(), null);
+                }
             });
             // Disposes the registration whenever the task finishes, on any path.
             _ = offen.Task.ContinueWith(_ => anmeldung.Dispose(), TaskScheduler.Default);

@@ -118,7 +118,13 @@ internal sealed partial class UiaElement :
     /// </summary>
     private BarriereKnoten Mit(BarriereMuster muster)
     {
-        var knoten = Knoten;
+        return Mit(muster, out _);
+    }
+
+    /// <summary>Wie <see cref="Mit(BarriereMuster)"/>, dazu der Stand, aus dem der Knoten stammt.</summary>
+    private BarriereKnoten Mit(BarriereMuster muster, out BarriereStand stand)
+    {
+        (stand, var knoten) = Lies();
         if ((knoten.Muster & muster) == 0)
         {
             throw new COMException("Das Element bietet dieses Muster nicht an.", UiaEUngueltigeOperation);
@@ -592,9 +598,9 @@ internal sealed partial class UiaElement :
 
     nint IUiaTable.GetColumnHeaders()
     {
-        var knoten = Mit(BarriereMuster.Tabelle);
+        var knoten = Mit(BarriereMuster.Tabelle, out var stand);
         var koepfe = new List<BarriereKnoten>();
-        BarriereTabelle.Koepfe(Lies().Stand, knoten, koepfe);
+        BarriereTabelle.Koepfe(stand, knoten, koepfe);
         return Provider(koepfe);
     }
 
@@ -613,8 +619,8 @@ internal sealed partial class UiaElement :
 
     nint IUiaTableItem.GetColumnHeaderItems()
     {
-        var knoten = Mit(BarriereMuster.Tabelleneintrag);
-        var kopf = BarriereTabelle.Kopf(Lies().Stand, knoten);
+        var knoten = Mit(BarriereMuster.Tabelleneintrag, out var stand);
+        var kopf = BarriereTabelle.Kopf(stand, knoten);
         // A cell has at most one column header. An empty array is returned, never null.
         return Provider(kopf is { } vorhanden ? [vorhanden] : Array.Empty<BarriereKnoten>());
     }
